@@ -1264,10 +1264,10 @@ class Program
             // sets everything up from scratch.
             _liveviewActive = false;
             _recordingPrepared = false;
-            TryExitMovieMode(nativeHandle);
             string hint = _movieModeSwitched
                 ? "software movie switch engaged, but PropID_Record still refused — try power-cycling the camera"
                 : "verify the mode dial is on Movie";
+            TryExitMovieMode(nativeHandle);
             SendError(id, $"Recording failed to engage: PropID_Record stayed at {_movieIdleState} after both Record=4 and Record=3. {hint}.");
             return;
         }
