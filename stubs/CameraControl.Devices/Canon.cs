@@ -13,8 +13,6 @@ public class CanonCamera : BaseCameraDevice
 
     public CanonBody Camera { get; }
 
-    protected override string PhotoFolder => "100CANON";
-
     public override void CapturePhoto()
     {
         uint err = Camera.Fire();
@@ -65,16 +63,16 @@ public class CanonBody
 
     internal uint GetProperty(uint property, out uint value)
     {
-        value = property switch {
-            PropSaveTo => _saveTo,
-            PropEvfOutputDevice => _evfOutputDevice,
-            PropEvfMode => 1,
-            PropRecord => _record,
-            PropFixedMovie => _fixedMovie,
-            _ => 0,
-        };
-        return property is PropSaveTo or PropEvfOutputDevice or PropEvfMode or PropRecord or PropFixedMovie
-            ? Edsdk.Ok : Edsdk.NotSupported;
+        switch (property)
+        {
+            case PropSaveTo: value = _saveTo; break;
+            case PropEvfOutputDevice: value = _evfOutputDevice; break;
+            case PropEvfMode: value = 1; break;
+            case PropRecord: value = _record; break;
+            case PropFixedMovie: value = _fixedMovie; break;
+            default: value = 0; return Edsdk.NotSupported;
+        }
+        return Edsdk.Ok;
     }
 
     internal uint SetProperty(uint property, uint value)

@@ -52,6 +52,15 @@ public class NikonTests : BridgeTest
     }
 
     [Fact]
+    public void UnknownModel_CapturesThroughTheWiaWrapper()
+    {
+        var bridge = Start("Sony A7");
+        bridge.WaitForLog("wrapper=CameraControl.Devices.Wia.WiaCameraDevice");
+        var path = bridge.Data("capture", Capture("wia.jpg")).GetProperty("outputPath").GetString()!;
+        Assert.Equal(Bridge.Scene, File.ReadAllBytes(path));
+    }
+
+    [Fact]
     public void BodyShutter_QueuesThePhotoUntilTheHostTakesIt()
     {
         var bridge = Start("Nikon D300");
