@@ -132,7 +132,7 @@ namespace DradeLix
                 {
                     try
                     {
-                        var doc = JsonDocument.Parse(line);
+                        using var doc = JsonDocument.Parse(line);
                         var root = doc.RootElement;
                         // "id" and "cmd" are required; a line missing either, or one that is not
                         // JSON, is only logged and gets no reply, so the host must time out on it.
@@ -692,7 +692,7 @@ namespace DradeLix
                         bool retry = isNikon && attempt < 2 && IsBusyError(fireEx);
                         Log($"[capture] (wrapper) shot {attempt} threw: {fireEx.Message}{(retry ? " — retrying" : "")}");
                         if (retry) { NikonSettleWait(1500); continue; }
-                        if (isNikon) LogNikonProhibition(cam, OperationEnum.LiveView);
+                        if (isNikon) LogNikonProhibition(cam, OperationEnum.Capture);
                         _pendingStillDestPath = null;
                         _pendingStillWrapperOnly = false;
                         SendError(id, $"CapturePhoto failed: {fireEx.Message}");
@@ -1129,6 +1129,8 @@ namespace DradeLix
             if (!stopped)
             {
                 _isRecordingMovie = false;
+                // The setup was just undone, so the next start must prepare again.
+                _recordingPrepared = false;
                 SendError(id, $"StopRecording failed after ~18s: {DescribeEdsdkError(writeErr)}");
                 return;
             }
@@ -1193,16 +1195,19 @@ namespace DradeLix
             // below.
             int attempts = isNikon ? 1 : 4;
             bool vendorCallIssued = false;
+            string? startError = null;
             for (int attempt = 1; attempt <= attempts; attempt++)
             {
                 try
                 {
                     cam.StartLiveView();
+                    startError = null;
                     if (attempt > 1) Log($"[liveview] StartLiveView succeeded on attempt {attempt}");
                 }
                 catch (Exception ex)
                 {
                     string message = ex.Message ?? string.Empty;
+                    startError = message;
                     bool busy = message.IndexOf("Device Busy", StringComparison.OrdinalIgnoreCase) >= 0;
                     Log($"[liveview] StartLiveView attempt {attempt} threw: {message}");
                     if (isNikon)
@@ -1218,6 +1223,13 @@ namespace DradeLix
                     break;
                 }
                 break;
+            }
+
+            // A refused non-Nikon start is reported to the host; liveview stays off.
+            if (startError != null && !isNikon)
+            {
+                SendError(id, $"StartLiveView failed: {startError}");
+                return;
             }
 
             if (isNikon)
@@ -1567,6 +1579,9 @@ namespace DradeLix
                 // Shutter-button photos try a direct EDSDK download first and fall back to the
                 // wrapper's TransferFile when there is no numeric handle or the download fails.
                 var eventHandle = ExtractEdsHandle(e.Handle);
+                // A failed direct download hands the still live handle to the fallback, which
+                // releases it once the wrapper is done with it.
+                bool handleForFallback = false;
                 if (eventHandle != IntPtr.Zero)
                 {
                     try
@@ -1585,10 +1600,11 @@ namespace DradeLix
                         {
                             Log($"[OnPhotoCaptured shutter] EdsGetDirectoryItemInfo err=0x{gri:X8}");
                         }
+                        handleForFallback = !downloaded;
                     }
                     finally
                     {
-                        try { EDSDK.EdsRelease(eventHandle); } catch { }
+                        if (!handleForFallback) try { EDSDK.EdsRelease(eventHandle); } catch { }
                     }
                 }
 
@@ -1615,6 +1631,7 @@ namespace DradeLix
                             Log($"[OnPhotoCaptured shutter] wrapper transfer failed: {ex.Message}");
                         }
                     }
+                    if (handleForFallback) try { EDSDK.EdsRelease(eventHandle); } catch { }
                 }
 
                 if (!downloaded || string.IsNullOrEmpty(usedPath))
@@ -1686,10 +1703,7 @@ namespace DradeLix
             ShutterCapture? taken = null;
             lock (_shutterQueueLock)
             {
-                // Taking a capture removes it from the buffer before the file move. If the move
-                // fails, the entry is gone and its temp file is left on disk.
                 taken = _shutterCaptures.FirstOrDefault(c => c.Id == captureId);
-                if (taken != null) _shutterCaptures.Remove(taken);
             }
             if (taken == null)
             {
@@ -1705,6 +1719,9 @@ namespace DradeLix
                 // file.
                 if (File.Exists(destPath)) File.Delete(destPath);
                 File.Move(taken.TempPath, destPath);
+                // The entry leaves the buffer only once moved, so a failed move can be claimed
+                // again.
+                lock (_shutterQueueLock) _shutterCaptures.Remove(taken);
                 SendResponse(id, true, new { status = "ok", path = destPath });
             }
             catch (Exception ex)

@@ -527,7 +527,7 @@ class Program
             }
             if (line != null) {
                 try {
-                    var doc = JsonDocument.Parse(line);
+                    using var doc = JsonDocument.Parse(line);
                     var root = doc.RootElement;
                     // A line without a numeric id or a cmd is only logged. No response is sent,
                     // because there is no id to answer.
@@ -931,13 +931,13 @@ class Program
                     bool retry = isNikon && DateTime.UtcNow < nikonBusyDeadline && IsBusyError(ex);
                     Log($"[capture] (wrapper) shot {attempt} threw: {ex.Message}{(retry ? " — retrying" : "")}");
                     if (retry) {
-                        LogNikonProhibition(cam, OperationEnum.LiveView);
+                        LogNikonProhibition(cam, OperationEnum.Capture);
                         NikonSettleWait(AfFailSettleMs);
                         WaitForNikonReady(cam, 5000);
                         continue;
                     }
                     if (isNikon)
-                        LogNikonProhibition(cam, OperationEnum.LiveView);
+                        LogNikonProhibition(cam, OperationEnum.Capture);
                     _pendingStillDestPath = null;
                     _pendingStillWrapperOnly = false;
                     SendError(id, "CapturePhoto failed: " + ex.Message);
@@ -1405,6 +1405,8 @@ class Program
         if (!stateChanged)
         {
             _isRecordingMovie = false;
+            // The setup was just undone, so the next start must prepare again.
+            _recordingPrepared = false;
             SendError(id, "StopRecording failed after ~18s: " + DescribeEdsdkError(lastErr));
             return;
         }
@@ -1529,6 +1531,8 @@ class Program
                 SendError(id, "Camera session lost");
                 return;
             }
+            SendError(id, "StartLiveView failed: " + lastStartErr);
+            return;
         }
 
         if (isNikon) {
@@ -1553,8 +1557,8 @@ class Program
             }
         }
 
-        // Liveview is marked active even when StartLiveView was refused, unless the non-Nikon
-        // session was found lost.
+        // Liveview is marked active even when a Nikon StartLiveView was refused; a refused
+        // non-Nikon start was answered with an error above.
         _liveviewActive = true;
         _liveviewNullCount = 0;
         _liveviewFrameCount = 0;
@@ -1994,6 +1998,9 @@ class Program
             bool ok = false;
             string? downloaded = null;
             IntPtr fileHandle = ExtractEdsHandle(e.Handle!);
+            // A failed direct download hands the still live handle to the fallback, which
+            // releases it once the wrapper is done with it.
+            bool handleForFallback = false;
             if (fileHandle != IntPtr.Zero) {
                 try {
                     uint err = EDSDK.EdsGetDirectoryItemInfo(fileHandle, out var info);
@@ -2007,8 +2014,9 @@ class Program
                     } else {
                         Log($"[OnPhotoCaptured shutter] EdsGetDirectoryItemInfo err=0x{err:X8}");
                     }
+                    handleForFallback = !ok;
                 } finally {
-                    try { EDSDK.EdsRelease(fileHandle); } catch { }
+                    if (!handleForFallback) try { EDSDK.EdsRelease(fileHandle); } catch { }
                 }
             }
             if (!ok) {
@@ -2026,6 +2034,7 @@ class Program
                         Log($"[OnPhotoCaptured shutter] wrapper transfer failed: {ex.Message}");
                     }
                 }
+                if (handleForFallback) try { EDSDK.EdsRelease(fileHandle); } catch { }
             }
             if (!ok || string.IsNullOrEmpty(downloaded)) {
                 Log($"[OnPhotoCaptured shutter] failed to download {e.FileName}");
@@ -2087,9 +2096,6 @@ class Program
         ShutterCapture? entry = null;
         lock (_shutterQueueLock) {
             entry = _shutterCaptures.FirstOrDefault(c => c.Id == captureId);
-            // The entry is removed before the move. If the move fails, the capture is gone from
-            // the queue and its temp file is left behind.
-            if (entry != null) _shutterCaptures.Remove(entry);
         }
         if (entry == null) {
             SendError(id, $"No shutter capture with id={captureId}");
@@ -2101,6 +2107,8 @@ class Program
             // An existing file at the destination is replaced.
             if (File.Exists(dest)) File.Delete(dest);
             File.Move(entry.TempPath, dest);
+            // The entry leaves the queue only once moved, so a failed move can be claimed again.
+            lock (_shutterQueueLock) _shutterCaptures.Remove(entry);
             SendResponse(id, true, new { status = "ok", outputPath = dest });
         } catch (Exception ex) {
             SendError(id, "takeShutterCapture failed: " + ex.Message);

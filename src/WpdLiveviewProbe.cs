@@ -40,16 +40,16 @@ namespace DradeLix
         private static PROPERTYKEY WPD_PROPERTY_COMMON_CATEGORY = new(CAT_COMMON, 1001);
         private static PROPERTYKEY WPD_PROPERTY_COMMON_COMMAND_ID = new(CAT_COMMON, 1002);
         private static PROPERTYKEY WPD_PROPERTY_COMMON_HRESULT = new(CAT_COMMON, 1003);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_OPERATION_CODE = new(CAT_MTP_EXT_VENDOR_OPS, 1002);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_OPERATION_PARAMS = new(CAT_MTP_EXT_VENDOR_OPS, 1003);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_RESPONSE_CODE = new(CAT_MTP_EXT_VENDOR_OPS, 1004);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_RESPONSE_PARAMS = new(CAT_MTP_EXT_VENDOR_OPS, 1005);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_TOTAL_DATA_SIZE = new(CAT_MTP_EXT_VENDOR_OPS, 1006);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_TO_READ = new(CAT_MTP_EXT_VENDOR_OPS, 1007);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_READ = new(CAT_MTP_EXT_VENDOR_OPS, 1008);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_DATA = new(CAT_MTP_EXT_VENDOR_OPS, 1009);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_OPTIMAL_TRANSFER_BUFFER_SIZE = new(CAT_MTP_EXT_VENDOR_OPS, 1015);
-        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT = new(CAT_MTP_EXT_VENDOR_OPS, 1016);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_OPERATION_CODE = new(CAT_MTP_EXT_VENDOR_OPS, 1001);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_OPERATION_PARAMS = new(CAT_MTP_EXT_VENDOR_OPS, 1002);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_RESPONSE_CODE = new(CAT_MTP_EXT_VENDOR_OPS, 1003);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_RESPONSE_PARAMS = new(CAT_MTP_EXT_VENDOR_OPS, 1004);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_TOTAL_DATA_SIZE = new(CAT_MTP_EXT_VENDOR_OPS, 1007);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_TO_READ = new(CAT_MTP_EXT_VENDOR_OPS, 1008);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_READ = new(CAT_MTP_EXT_VENDOR_OPS, 1009);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_DATA = new(CAT_MTP_EXT_VENDOR_OPS, 1012);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_OPTIMAL_TRANSFER_BUFFER_SIZE = new(CAT_MTP_EXT_VENDOR_OPS, 1013);
+        private static PROPERTYKEY WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT = new(CAT_MTP_EXT_VENDOR_OPS, 1006);
 
         private static PROPERTYKEY WPD_CLIENT_NAME = new(CAT_CLIENT_INFO, 2);
         private static PROPERTYKEY WPD_CLIENT_MAJOR_VERSION = new(CAT_CLIENT_INFO, 3);
@@ -73,6 +73,7 @@ namespace DradeLix
             // keeps entries on disk even if the process dies mid-run.
             _log = new StreamWriter(new FileStream(Path.Combine(outDir, "probe.log"), FileMode.Create, FileAccess.Write, FileShare.Read)) { AutoFlush = true };
 
+            IPortableDevice device = null;
             try
             {
                 L($"probe start pid={Process.GetCurrentProcess().Id} os={Environment.OSVersion}");
@@ -122,7 +123,7 @@ namespace DradeLix
                 L($"selected: name=\"{nikonName}\" id=\"{nikonId}\"");
 
                 // 2. Open the device.
-                var device = (IPortableDevice)new PortableDeviceClass();
+                device = (IPortableDevice)new PortableDeviceClass();
                 var clientInfo = (IPortableDeviceValues)new PortableDeviceValuesClass();
                 clientInfo.SetStringValue(ref WPD_CLIENT_NAME, "TalranixWpdProbe");
                 clientInfo.SetUnsignedIntegerValue(ref WPD_CLIENT_MAJOR_VERSION, 1);
@@ -211,6 +212,13 @@ namespace DradeLix
             {
                 L($"UNCAUGHT: {ex.GetType().Name}: {ex.Message}");
                 L(ex.StackTrace ?? "");
+                // A device opened before the failure still has live view ended and is closed.
+                if (device != null)
+                {
+                    try { L($"EndLiveView after error rc=0x{SendMtpNoDataPhase(device, NIKON_OP_EndLiveView, Array.Empty<uint>()):X4}"); }
+                    catch (Exception endEx) { L($"EndLiveView after error threw: {endEx.Message}"); }
+                    SafeClose(device);
+                }
                 // The exit codes are 0 for success, 1 for an expected abort, and 2 for any
                 // unhandled exception.
                 return 2;

@@ -28,4 +28,4 @@ public interface ICameraDevice
 
 public enum CapabilityEnum { CaptureNoAf }
 
-public enum OperationEnum { LiveView }
+public enum OperationEnum { Capture, LiveView }

@@ -21,6 +21,21 @@ namespace DradeLix
         private const int ElementNotFound = unchecked((int)0x80070490);
 
         /// <summary>
+        /// The MTP extension keys with the pids of Windows' PortableDevice.h: a device reads
+        /// commands and answers under these, as Windows does.
+        /// </summary>
+        private static class MtpExt
+        {
+            public static PROPERTYKEY OperationCode = new(CAT_MTP_EXT_VENDOR_OPS, 1001);
+            public static PROPERTYKEY ResponseCode = new(CAT_MTP_EXT_VENDOR_OPS, 1003);
+            public static PROPERTYKEY TransferContext = new(CAT_MTP_EXT_VENDOR_OPS, 1006);
+            public static PROPERTYKEY NumBytesToRead = new(CAT_MTP_EXT_VENDOR_OPS, 1008);
+            public static PROPERTYKEY NumBytesRead = new(CAT_MTP_EXT_VENDOR_OPS, 1009);
+            public static PROPERTYKEY TransferData = new(CAT_MTP_EXT_VENDOR_OPS, 1012);
+            public static PROPERTYKEY OptimalTransferBufferSize = new(CAT_MTP_EXT_VENDOR_OPS, 1013);
+        }
+
+        /// <summary>
         /// Device ids are the bodies' folders; name and description are the folder's name, the
         /// manufacturer the model's first word.
         /// </summary>
@@ -80,29 +95,29 @@ namespace DradeLix
                 switch (command)
                 {
                     case 12: // EXEC_NO_DATA
-                        pParameters.GetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_OPERATION_CODE, out var op);
-                        results.SetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_RESPONSE_CODE, NoDataOperation(op));
+                        pParameters.GetUnsignedIntegerValue(ref MtpExt.OperationCode, out var op);
+                        results.SetUnsignedIntegerValue(ref MtpExt.ResponseCode, NoDataOperation(op));
                         break;
                     case 13: // EXEC_WITH_DATA_TO_READ
-                        pParameters.GetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_OPERATION_CODE, out var readOp);
+                        pParameters.GetUnsignedIntegerValue(ref MtpExt.OperationCode, out var readOp);
                         var context = (++_lastTransfer).ToString();
                         _transfers[context] = readOp == NIKON_OP_GetLiveViewImg && _liveView ? _body.NikonLiveviewFrame() : Array.Empty<byte>();
-                        results.SetStringValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT, context);
-                        results.SetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_OPTIMAL_TRANSFER_BUFFER_SIZE, OptimalBufferSize);
+                        results.SetStringValue(ref MtpExt.TransferContext, context);
+                        results.SetUnsignedIntegerValue(ref MtpExt.OptimalTransferBufferSize, OptimalBufferSize);
                         break;
                     case 15: // READ_DATA
-                        pParameters.GetStringValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT, out var readContext);
-                        pParameters.GetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_TO_READ, out var wanted);
+                        pParameters.GetStringValue(ref MtpExt.TransferContext, out var readContext);
+                        pParameters.GetUnsignedIntegerValue(ref MtpExt.NumBytesToRead, out var wanted);
                         var pending = _transfers[readContext];
                         var chunk = pending.Take((int)Math.Min(wanted, OptimalBufferSize)).ToArray();
                         _transfers[readContext] = pending.Skip(chunk.Length).ToArray();
-                        results.SetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_NUM_BYTES_READ, (uint)chunk.Length);
-                        results.SetBufferValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_DATA, chunk, (uint)chunk.Length);
+                        results.SetUnsignedIntegerValue(ref MtpExt.NumBytesRead, (uint)chunk.Length);
+                        results.SetBufferValue(ref MtpExt.TransferData, chunk, (uint)chunk.Length);
                         break;
                     case 17: // END_DATA_TRANSFER
-                        pParameters.GetStringValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT, out var closeContext);
+                        pParameters.GetStringValue(ref MtpExt.TransferContext, out var closeContext);
                         _transfers.Remove(closeContext);
-                        results.SetUnsignedIntegerValue(ref WPD_PROPERTY_MTP_EXT_RESPONSE_CODE, _liveView ? MtpResponseOk : MtpResponseDeviceBusy);
+                        results.SetUnsignedIntegerValue(ref MtpExt.ResponseCode, _liveView ? MtpResponseOk : MtpResponseDeviceBusy);
                         break;
                     default:
                         results.SetErrorValue(ref WPD_PROPERTY_COMMON_HRESULT, E_NOTIMPL);

@@ -58,6 +58,9 @@ public class NikonTests : BridgeTest
         bridge.WaitForLog("wrapper=CameraControl.Devices.Wia.WiaCameraDevice");
         var path = bridge.Data("capture", Capture("wia.jpg")).GetProperty("outputPath").GetString()!;
         Assert.Equal(Bridge.Scene, File.ReadAllBytes(path));
+        // The WIA wrapper has no liveview: the refusal reaches the host.
+        Assert.StartsWith("StartLiveView failed", bridge.Error("startLiveview"));
+        Assert.False(bridge.Data("getCapabilities").GetProperty("liveviewActive").GetBoolean());
     }
 
     [Fact]

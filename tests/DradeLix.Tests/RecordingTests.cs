@@ -36,9 +36,12 @@ public class RecordingTests : BridgeTest
     }
 
     [Fact]
-    public void StopRecordingWithNothingRecording_IsAnError()
+    public void StopRecordingWithNothingRecording_IsAnErrorAndTheNextStartPreparesAgain()
     {
         var bridge = Start("Canon EOS 90D");
+        bridge.Data("prepareRecording");
         Assert.StartsWith("StopRecording failed", bridge.Error("stopRecording"));
+        // The failed stop left movie mode, so the next start must not skip the setup.
+        Assert.Equal("started", bridge.Data("startRecording", Capture("movie.mov")).GetProperty("status").GetString());
     }
 }

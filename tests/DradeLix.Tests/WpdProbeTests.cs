@@ -28,6 +28,17 @@ public class WpdProbeTests : BridgeTest
     }
 
     [Fact]
+    public void AFrameThatCannotBeWritten_StillEndsLiveView()
+    {
+        Bridge.AddBody(Cameras, "Nikon D300");
+        // A folder in the way of the first frame's file makes its write fail mid-poll.
+        Directory.CreateDirectory(Path.Combine(Root, "Desktop", "wpd-probe", "frame-000.bin"));
+        Assert.Equal(2, Probe(out var log));
+        Assert.Contains("UNCAUGHT", log);
+        Assert.Contains("EndLiveView after error rc=0x2001", log);
+    }
+
+    [Fact]
     public void OnlyACanonBody_Aborts()
     {
         Bridge.AddBody(Cameras, "Canon EOS 90D");
