@@ -52,7 +52,7 @@ public class NikonTests : BridgeTest
     }
 
     [Fact]
-    public void UnknownModel_CapturesThroughTheWiaWrapper()
+    public void UnknownModel_CapturesThroughTheWiaWrapperAndRefusesLiveview()
     {
         var bridge = Start("Sony A7");
         bridge.WaitForLog("wrapper=CameraControl.Devices.Wia.WiaCameraDevice");
