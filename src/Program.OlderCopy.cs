@@ -738,11 +738,11 @@ namespace DradeLix
             if (_liveviewActive)
             {
                 _liveviewActive = false;
-                var stop0 = DateTime.UtcNow;
+                var stopStart = DateTime.UtcNow;
                 try { cam.StopLiveView(); }
                 catch (Exception ex) { Log($"[capture] StopLiveView before capture failed: {ex.Message}"); }
                 _liveviewStoppedAtUtc = DateTime.UtcNow;
-                Log($"[capture][timing] StopLiveView took {(DateTime.UtcNow - stop0).TotalMilliseconds:F0}ms");
+                Log($"[capture][timing] StopLiveView took {(DateTime.UtcNow - stopStart).TotalMilliseconds:F0}ms");
             }
             // Minimum gap between stopping live view and firing the shutter: 800 ms on bodies
             // without remote EVF, 250 ms otherwise. It is measured from the last stop, so a stop
@@ -1490,10 +1490,10 @@ namespace DradeLix
                 {
                     if (eventHandle != IntPtr.Zero)
                     {
-                        uint gri = EDSDK.EdsGetDirectoryItemInfo(eventHandle, out var info);
-                        if (gri != EDSDK.EDS_ERR_OK)
+                        uint infoErr = EDSDK.EdsGetDirectoryItemInfo(eventHandle, out var info);
+                        if (infoErr != EDSDK.EDS_ERR_OK)
                         {
-                            Log($"[OnPhotoCaptured] EdsGetDirectoryItemInfo err=0x{gri:X8}");
+                            Log($"[OnPhotoCaptured] EdsGetDirectoryItemInfo err=0x{infoErr:X8}");
                         }
                         else if (SkipNonPhotoItem(eventHandle, info, "OnPhotoCaptured"))
                         {
@@ -1586,19 +1586,19 @@ namespace DradeLix
                 {
                     try
                     {
-                        uint gri = EDSDK.EdsGetDirectoryItemInfo(eventHandle, out var info);
+                        uint infoErr = EDSDK.EdsGetDirectoryItemInfo(eventHandle, out var info);
                         // A skipped RAW item returns here; the finally block still releases its
                         // handle.
-                        if (gri == EDSDK.EDS_ERR_OK && SkipNonPhotoItem(eventHandle, info, "OnPhotoCaptured shutter"))
+                        if (infoErr == EDSDK.EDS_ERR_OK && SkipNonPhotoItem(eventHandle, info, "OnPhotoCaptured shutter"))
                             return;
-                        if (gri == EDSDK.EDS_ERR_OK)
+                        if (infoErr == EDSDK.EDS_ERR_OK)
                         {
                             usedPath = DownloadDirectoryItem(eventHandle, info, tempPath);
                             downloaded = !string.IsNullOrEmpty(usedPath) && File.Exists(usedPath);
                         }
                         else
                         {
-                            Log($"[OnPhotoCaptured shutter] EdsGetDirectoryItemInfo err=0x{gri:X8}");
+                            Log($"[OnPhotoCaptured shutter] EdsGetDirectoryItemInfo err=0x{infoErr:X8}");
                         }
                         handleForFallback = !downloaded;
                     }

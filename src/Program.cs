@@ -863,8 +863,8 @@ class Program
     {
         var outputDir = args.GetProperty("outputDir").GetString() ?? "";
         var filename = args.GetProperty("filename").GetString() ?? "";
-        bool skipSdCard = args.TryGetProperty("skipSdCard", out var sdkVal) && sdkVal.ValueKind == JsonValueKind.True;
-        bool skipAutofocus = args.TryGetProperty("skipAutofocus", out var sdafVal) && sdafVal.ValueKind == JsonValueKind.True;
+        bool skipSdCard = args.TryGetProperty("skipSdCard", out var skipSdVal) && skipSdVal.ValueKind == JsonValueKind.True;
+        bool skipAutofocus = args.TryGetProperty("skipAutofocus", out var skipAfVal) && skipAfVal.ValueKind == JsonValueKind.True;
         bool fastShutter = args.TryGetProperty("fastShutter", out var fsVal) && fsVal.ValueKind == JsonValueKind.True;
 
         var cam = EnsureCamera();
@@ -1182,8 +1182,8 @@ class Program
         // Liveview warmup before engaging the record state.
         try { cam.StartLiveView(); } catch (Exception ex) { Log("[record] cam.StartLiveView threw: " + ex.Message); }
         uint output = EDSDK.EvfOutputDevice_PC;
-        uint err2 = EDSDK.EdsSetPropertyData(nativeHandle, EDSDK.PropID_EvfOutputDevice, 0, 4, ref output);
-        Log($"[record] EdsSetPropertyData(EvfOutputDevice=PC) err=0x{err2:X8}");
+        uint evfErr = EDSDK.EdsSetPropertyData(nativeHandle, EDSDK.PropID_EvfOutputDevice, 0, 4, ref output);
+        Log($"[record] EdsSetPropertyData(EvfOutputDevice=PC) err=0x{evfErr:X8}");
 
         // Liveview frames are pulled and thrown away for 1.5 s to warm up the EVF before the idle
         // record state is read.
@@ -1297,12 +1297,12 @@ class Program
     static void TryEnterMovieMode(IntPtr handle)
     {
         uint current = 0;
-        uint pre = EDSDK.EdsGetPropertyData(handle, EDSDK.PropID_FixedMovie, 0, 4, out current);
+        uint getErr = EDSDK.EdsGetPropertyData(handle, EDSDK.PropID_FixedMovie, 0, 4, out current);
         // A read error means the body has no software movie switch. Recording then relies on the
         // mode dial.
-        if (pre != 0U)
+        if (getErr != 0U)
         {
-            Log($"[record] PropID_FixedMovie read err=0x{pre:X8} — body doesn't expose software movie switch; continuing");
+            Log($"[record] PropID_FixedMovie read err=0x{getErr:X8} — body doesn't expose software movie switch; continuing");
             return;
         }
         if (current == 1)
@@ -1495,10 +1495,10 @@ class Program
 
         // StartLiveView can be refused with "Device Busy" right after a stop;
         // retry busy refusals.
-        int nikonAttempts = isNikon ? 2 : 4;
+        int attempts = isNikon ? 2 : 4;
         var startStart = DateTime.UtcNow;
         string? lastStartErr = null;
-        for (int attempt = 1; attempt <= nikonAttempts; attempt++) {
+        for (int attempt = 1; attempt <= attempts; attempt++) {
             try {
                 if (isNikon) WaitForNikonReady(cam, 6000);
                 cam.StartLiveView();
@@ -1514,12 +1514,12 @@ class Program
                 lastStartErr = msg;
                 Log($"[liveview] StartLiveView attempt {attempt} threw: {msg}");
                 if (isNikon) LogNikonProhibition(cam, OperationEnum.LiveView);
-                if (!isBusy || attempt == nikonAttempts) break;
+                if (!isBusy || attempt == attempts) break;
                 if (!isNikon) Thread.Sleep(400);
             }
         }
         // A Nikon start that was refused still goes on to prime. It only skips the restart cycle.
-        bool droppingSession = lastStartErr != null && isNikon;
+        bool nikonStartRefused = lastStartErr != null && isNikon;
         Log($"[liveview] start took {(DateTime.UtcNow - startStart).TotalMilliseconds:F0}ms" + (lastStartErr != null ? " (refused)" : ""));
 
         if (lastStartErr != null && !isNikon) {
@@ -1545,7 +1545,7 @@ class Program
             bool primed = PrimeNikonLiveview(cam);
             // The D300 is excluded from the stop-and-restart retry. Other Nikon bodies with no
             // frames get one restart and another prime.
-            if (!primed && !droppingSession && !(cam is CameraControl.Devices.Nikon.NikonD300)) {
+            if (!primed && !nikonStartRefused && !(cam is CameraControl.Devices.Nikon.NikonD300)) {
                 Log("[liveview] Nikon prime cycle produced no frames — restarting PTP live view");
                 try { cam.StopLiveView(); }
                 catch (Exception ex) { Log("[liveview] Nikon StopLiveView on retry threw: " + ex.Message); }
@@ -2627,8 +2627,8 @@ class Program
     /// </summary>
     static uint TryEngageMSeriesRecording(IntPtr handle)
     {
-        uint one = 4;
-        uint err = EDSDK.EdsSetPropertyData(handle, EDSDK.PropID_Record, 0, 4, ref one);
+        uint rec = 4;
+        uint err = EDSDK.EdsSetPropertyData(handle, EDSDK.PropID_Record, 0, 4, ref rec);
         Log($"[record] kick: EdsSetPropertyData(Record=4) err=0x{err:X8}");
         uint next = WaitForRecordState(handle, 4, 1500);
         if (next == 4)
