@@ -494,7 +494,7 @@ namespace DradeLix
         {
             switch (err)
             {
-                case 0x00008D01:
+                case EDSDK.EDS_ERR_TAKE_PICTURE_AF_NG:
                     return $"0x{err:X8} (autofocus failed — ensure the subject is in focus, lens AF is on, and there is enough light)";
                 case 0x00008D03:
                     return $"0x{err:X8} (mirror-up failed — switch the camera out of mirror-lockup mode)";
@@ -514,7 +514,7 @@ namespace DradeLix
                     return $"0x{err:X8} (no lens attached — mount a lens and verify the contacts are clean)";
                 case 0x00008D0D:
                     return $"0x{err:X8} (the camera blocked the shutter in Live View — switch the mode dial to a still-photo mode (P/Av/Tv/M), not Movie)";
-                case 0x00000081:
+                case EDSDK.EDS_ERR_DEVICE_BUSY:
                     return $"0x{err:X8} (camera busy — another command is still in flight; retry shortly)";
                 case 0x000000A2:
                     return $"0x{err:X8} (camera disconnected — check the USB cable / hub and reconnect the camera)";
@@ -585,7 +585,7 @@ namespace DradeLix
             Log($"[capture] SaveTo=Host err=0x{saveErr:X8}");
             var cap = new EDSDK.EdsCapacity
             {
-                NumberOfFreeClusters = 0x7FFFFFFF,
+                NumberOfFreeClusters = int.MaxValue,
                 BytesPerSector = 0x1000,
                 Reset = 0x1
             };
@@ -796,7 +796,7 @@ namespace DradeLix
                 // Any non-zero EDSDK result counts as a failure, which includes a second
                 // DEVICE_BUSY after the retry.
                 uint shutterErr = FireShutter(nativeHandle, skipAutofocus);
-                if (shutterErr != 0)
+                if (shutterErr != EDSDK.EDS_ERR_OK)
                 {
                     _pendingStillDestPath = null;
                     SendError(id, $"Capture failed: {DescribeEdsdkError(shutterErr)}");
@@ -829,7 +829,7 @@ namespace DradeLix
                     Log($"[capture] skipSdCard=true ignored on \"{cam.DeviceName ?? "<unknown>"}\" — this Rebel-class body's firmware does not honor SaveTo=Host; falling back to SaveTo=Camera + SD pull");
                 Log($"[capture] no-remote-EVF path: direct EdsSendCommand + SD pull (skipAutofocus={skipAutofocus})");
                 uint directErr = FireShutter(nativeHandle, skipAutofocus);
-                if (directErr != 0)
+                if (directErr != EDSDK.EDS_ERR_OK)
                 {
                     SendError(id, $"Capture failed: {DescribeEdsdkError(directErr)}");
                     return;
@@ -839,7 +839,7 @@ namespace DradeLix
             {
                 Log("[capture] skipAutofocus=true: bypassing wrapper CapturePhoto for direct EDSDK + SD pull");
                 uint noAfErr = FireShutter(nativeHandle, true);
-                if (noAfErr != 0)
+                if (noAfErr != EDSDK.EDS_ERR_OK)
                 {
                     SendError(id, $"Capture failed: {DescribeEdsdkError(noAfErr)}");
                     return;

@@ -365,7 +365,7 @@ class Program
     static string DescribeEdsdkError(uint err)
     {
         string meaning = err switch {
-            0x00008D01 => "autofocus failed — ensure the subject is in focus, lens AF is on, and there is enough light",
+            EDSDK.EDS_ERR_TAKE_PICTURE_AF_NG => "autofocus failed — ensure the subject is in focus, lens AF is on, and there is enough light",
             0x00008D03 => "mirror-up failed — switch the camera out of mirror-lockup mode",
             0x00008D04 => "sensor cleaning in progress — wait for the camera to finish, then try again",
             0x00008D05 => "silent shutter mode rejected the command — disable silent shooting on the camera",
@@ -375,7 +375,7 @@ class Program
             0x00008D0A => "flash not yet charged — wait a few seconds and retry, or turn the flash off",
             0x00008D0B => "no lens attached — mount a lens and verify the contacts are clean",
             0x00008D0D => "the camera blocked the shutter in Live View — switch the mode dial to a still-photo mode (P/Av/Tv/M), not Movie",
-            0x00000081 => "camera busy — another command is still in flight; retry shortly",
+            EDSDK.EDS_ERR_DEVICE_BUSY => "camera busy — another command is still in flight; retry shortly",
             0x000000A2 => "camera disconnected — check the USB cable / hub and reconnect the camera",
             0x000000A6 => "USB bus error — try a different USB port (prefer a direct port, not a hub) and a known-good cable",
             0x00002003 => "camera refused the shutter — check the mode dial is on P/Av/Tv/M (not Auto/Scene/Movie), lens AF can lock (or enable \"Take photo without autofocus\" in DSLR settings), battery is above ~20%, and the SD card isn't write-locked",
@@ -1300,7 +1300,7 @@ class Program
         uint getErr = EDSDK.EdsGetPropertyData(handle, EDSDK.PropID_FixedMovie, 0, 4, out current);
         // A read error means the body has no software movie switch. Recording then relies on the
         // mode dial.
-        if (getErr != 0U)
+        if (getErr != EDSDK.EDS_ERR_OK)
         {
             Log($"[record] PropID_FixedMovie read err=0x{getErr:X8} — body doesn't expose software movie switch; continuing");
             return;
@@ -1313,7 +1313,7 @@ class Program
 
         uint err = EDSDK.EdsSendCommand(handle, EDSDK.CameraCommand_MovieSelectSwON, 0);
         Log($"[record] EdsSendCommand(MovieSelectSwON) err=0x{err:X8}");
-        if (err != 0U) return;
+        if (err != EDSDK.EDS_ERR_OK) return;
 
         var deadline = DateTime.UtcNow.AddMilliseconds(2500);
         while (DateTime.UtcNow < deadline)
