@@ -1016,8 +1016,7 @@ namespace DradeLix
 
         private static uint TryEngageRecord(nint handle, uint value, uint baseline)
         {
-            uint v = value;
-            uint err = EDSDK.EdsSetPropertyData(handle, EDSDK.PropID_Record, 0, 4, ref v);
+            uint err = EDSDK.EdsSetPropertyData(handle, EDSDK.PropID_Record, 0, 4, ref value);
             Log($"[record] EdsSetPropertyData(Record={value}) err=0x{err:X8}");
             return WaitForStateChange(handle, baseline, 1500);
         }

@@ -1284,8 +1284,7 @@ class Program
     /// </summary>
     static uint TryEngageRecord(IntPtr handle, uint value, uint baseline)
     {
-        uint v = value;
-        uint err = EDSDK.EdsSetPropertyData(handle, EDSDK.PropID_Record, 0, 4, ref v);
+        uint err = EDSDK.EdsSetPropertyData(handle, EDSDK.PropID_Record, 0, 4, ref value);
         Log($"[record] EdsSetPropertyData(Record={value}) err=0x{err:X8}");
         return WaitForStateChange(handle, baseline, 1500);
     }
