@@ -15,8 +15,8 @@ namespace DradeLix
     /// Flow:
     ///   1. Enumerate WPD devices via IPortableDeviceManager.GetDevices.
     ///   2. Open the Nikon device by its device ID.
-    ///   3. Ping with DeviceReady, then issue NIKON_MTP_OC_StartLiveView (0x9201).
-    ///   4. Poll NIKON_MTP_OC_GetLiveViewImg (0x9203) via the EXEC_WITH_DATA_TO_READ
+    ///   3. Ping with DeviceReady, then issue NIKON_OP_StartLiveView (0x9201).
+    ///   4. Poll NIKON_OP_GetLiveViewImg (0x9203) via the EXEC_WITH_DATA_TO_READ
     ///      command to retrieve frame bytes through a temp buffer.
     ///   5. Issue EndLiveView (0x9202) when done.
     ///   6. Close everything cleanly.
@@ -76,7 +76,7 @@ namespace DradeLix
             IPortableDevice device = null;
             try
             {
-                L($"probe start pid={Process.GetCurrentProcess().Id} os={Environment.OSVersion}");
+                Log($"probe start pid={Process.GetCurrentProcess().Id} os={Environment.OSVersion}");
 
                 // 1. Enumerate WPD devices.
                 var mgr = (IPortableDeviceManager)new PortableDeviceManagerClass();
@@ -84,10 +84,10 @@ namespace DradeLix
                 // The first call passes a null array only to learn the device count. The second
                 // call fills an array of exactly that size.
                 mgr.GetDevices(null, ref count);
-                L($"WPD device count: {count}");
+                Log($"WPD device count: {count}");
                 if (count == 0)
                 {
-                    L("no WPD devices — aborting");
+                    Log("no WPD devices — aborting");
                     return 1;
                 }
 
@@ -103,8 +103,8 @@ namespace DradeLix
                     var name = SafeGetFriendlyName(mgr, id);
                     var desc = SafeGetDescription(mgr, id);
                     var mfg  = SafeGetManufacturer(mgr, id);
-                    L($"  device id=\"{id}\"");
-                    L($"         name=\"{name}\" desc=\"{desc}\" mfg=\"{mfg}\"");
+                    Log($"  device id=\"{id}\"");
+                    Log($"         name=\"{name}\" desc=\"{desc}\" mfg=\"{mfg}\"");
 
                     // The first matching device wins. Later matches are only logged.
                     if (nikonId == null && LooksLikeNikon(name, desc, mfg))
@@ -116,11 +116,11 @@ namespace DradeLix
 
                 if (nikonId == null)
                 {
-                    L("no Nikon-looking WPD device — aborting");
+                    Log("no Nikon-looking WPD device — aborting");
                     return 1;
                 }
 
-                L($"selected: name=\"{nikonName}\" id=\"{nikonId}\"");
+                Log($"selected: name=\"{nikonName}\" id=\"{nikonId}\"");
 
                 // 2. Open the device.
                 device = (IPortableDevice)new PortableDeviceClass();
@@ -131,26 +131,26 @@ namespace DradeLix
                 clientInfo.SetUnsignedIntegerValue(ref WPD_CLIENT_REVISION, 0);
 
                 device.Open(nikonId, clientInfo);
-                L("device.Open OK");
+                Log("device.Open OK");
 
                 // 3. DeviceReady ping (sanity check the device is responsive).
                 for (int i = 0; i < 5; i++)
                 {
                     var resp = SendMtpNoDataPhase(device, NIKON_OP_DeviceReady, Array.Empty<uint>());
-                    L($"DeviceReady ping #{i}: rc=0x{resp:X4}");
+                    Log($"DeviceReady ping #{i}: rc=0x{resp:X4}");
                     if (resp == 0x2001) break;
                     Thread.Sleep(200);
                 }
 
                 // 4. StartLiveView.
                 var startResp = SendMtpNoDataPhase(device, NIKON_OP_StartLiveView, Array.Empty<uint>());
-                L($"StartLiveView rc=0x{startResp:X4}");
+                Log($"StartLiveView rc=0x{startResp:X4}");
 
                 // Either of these two response codes lets the probe continue; any other code,
                 // including the 0xFFFF failure sentinel, aborts.
                 if (startResp != 0x2001 && startResp != 0x201D)  // OK or 0x201D
                 {
-                    L("StartLiveView failed — aborting");
+                    Log("StartLiveView failed — aborting");
                     SafeClose(device);
                     return 1;
                 }
@@ -168,7 +168,7 @@ namespace DradeLix
                     // The 2 MB value caps how much of one frame is accumulated. Larger payloads
                     // are truncated by the read loop.
                     var (rc, frameBytes) = SendMtpReadPhase(device, NIKON_OP_GetLiveViewImg, Array.Empty<uint>(), 0x200000);  // 2 MB cap
-                    L($"GetLiveViewImg #{i}: rc=0x{rc:X4} bytes={frameBytes?.Length ?? 0}");
+                    Log($"GetLiveViewImg #{i}: rc=0x{rc:X4} bytes={frameBytes?.Length ?? 0}");
                     if (frameBytes != null && frameBytes.Length > 0)
                     {
                         // Files are named by poll index, not by success count. Failed polls
@@ -191,32 +191,32 @@ namespace DradeLix
                             // frameCount counts only payloads where a JPEG start was found, not
                             // every non-empty payload.
                             frameCount++;
-                            L($"  → JPEG extracted at offset {jpegStart}, length {jpegLen}");
+                            Log($"  → JPEG extracted at offset {jpegStart}, length {jpegLen}");
                         }
                         else
                         {
-                            L($"  → no JPEG SOI found in payload (see .bin)");
+                            Log($"  → no JPEG SOI found in payload (see .bin)");
                         }
                     }
                 }
 
                 // 6. EndLiveView.
                 var endResp = SendMtpNoDataPhase(device, NIKON_OP_EndLiveView, Array.Empty<uint>());
-                L($"EndLiveView rc=0x{endResp:X4}");
+                Log($"EndLiveView rc=0x{endResp:X4}");
 
                 SafeClose(device);
-                L($"done — extracted {frameCount} JPEGs from 20 poll attempts");
+                Log($"done — extracted {frameCount} JPEGs from 20 poll attempts");
                 return 0;
             }
             catch (Exception ex)
             {
-                L($"UNCAUGHT: {ex.GetType().Name}: {ex.Message}");
-                L(ex.StackTrace ?? "");
+                Log($"UNCAUGHT: {ex.GetType().Name}: {ex.Message}");
+                Log(ex.StackTrace ?? "");
                 // A device opened before the failure still has live view ended and is closed.
                 if (device != null)
                 {
-                    try { L($"EndLiveView after error rc=0x{SendMtpNoDataPhase(device, NIKON_OP_EndLiveView, Array.Empty<uint>()):X4}"); }
-                    catch (Exception endEx) { L($"EndLiveView after error threw: {endEx.Message}"); }
+                    try { Log($"EndLiveView after error rc=0x{SendMtpNoDataPhase(device, NIKON_OP_EndLiveView, Array.Empty<uint>()):X4}"); }
+                    catch (Exception endEx) { Log($"EndLiveView after error threw: {endEx.Message}"); }
                     SafeClose(device);
                 }
                 // The exit codes are 0 for success, 1 for an expected abort, and 2 for any
@@ -225,13 +225,13 @@ namespace DradeLix
             }
             finally
             {
-                // Logging after this point is silently dropped, because L ignores write errors on
+                // Logging after this point is silently dropped, because Log ignores write errors on
                 // the disposed writer.
                 try { _log?.Flush(); _log?.Dispose(); } catch { }
             }
         }
 
-        private static void L(string line)
+        private static void Log(string line)
         {
             // Timestamps are UTC with millisecond precision, which makes the poll intervals in the
             // log readable.
@@ -245,7 +245,7 @@ namespace DradeLix
         private static void SafeClose(IPortableDevice device)
         {
             // A Close failure is logged but does not stop the COM release that follows.
-            try { device.Close(); } catch (Exception ex) { L($"device.Close threw: {ex.Message}"); }
+            try { device.Close(); } catch (Exception ex) { Log($"device.Close threw: {ex.Message}"); }
             try { Marshal.ReleaseComObject(device); } catch { }
         }
 
@@ -336,7 +336,7 @@ namespace DradeLix
             results.GetErrorValue(ref WPD_PROPERTY_COMMON_HRESULT, out hr);
             if (hr < 0)
             {
-                L($"  SendCommand hr=0x{hr:X8}");
+                Log($"  SendCommand hr=0x{hr:X8}");
                 return 0xFFFF;
             }
 
@@ -392,7 +392,7 @@ namespace DradeLix
             try { results.GetErrorValue(ref WPD_PROPERTY_COMMON_HRESULT, out hr); } catch { hr = 0; }
             if (hr < 0)
             {
-                L($"  SendCommand(WITH_DATA_TO_READ) hr=0x{hr:X8}");
+                Log($"  SendCommand(WITH_DATA_TO_READ) hr=0x{hr:X8}");
                 return (0xFFFF, Array.Empty<byte>());
             }
 
@@ -402,7 +402,7 @@ namespace DradeLix
             try { results.GetStringValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_CONTEXT, out transferCtx); }
             catch (Exception e)
             {
-                L($"  no transfer context: {e.Message}");
+                Log($"  no transfer context: {e.Message}");
                 return (0xFFFF, Array.Empty<byte>());
             }
 
@@ -443,7 +443,7 @@ namespace DradeLix
                     try { readResults.GetErrorValue(ref WPD_PROPERTY_COMMON_HRESULT, out dataHr); } catch { dataHr = 0; }
                     if (dataHr < 0)
                     {
-                        L($"  READ_DATA hr=0x{dataHr:X8}");
+                        Log($"  READ_DATA hr=0x{dataHr:X8}");
                         break;
                     }
 
@@ -456,7 +456,7 @@ namespace DradeLix
                     uint actualBufSize = 0;
                     byte[] writtenData = null;
                     try { readResults.GetBufferValue(ref WPD_PROPERTY_MTP_EXT_TRANSFER_DATA, out writtenData, out actualBufSize); }
-                    catch (Exception e) { L($"  GetBufferValue threw: {e.Message}"); break; }
+                    catch (Exception e) { Log($"  GetBufferValue threw: {e.Message}"); break; }
 
                     if (writtenData != null && actualBufSize > 0)
                     {
@@ -473,7 +473,7 @@ namespace DradeLix
                     // The cap is checked only after a whole chunk has been appended, so the result
                     // can exceed maxSize by up to one chunk. With a 2 MB cap and 1 MB chunks, a
                     // third full chunk is never requested.
-                    if (accum.Length >= maxSize) { L("  hit maxSize cap — stopping read"); break; }
+                    if (accum.Length >= maxSize) { Log("  hit maxSize cap — stopping read"); break; }
                 }
 
                 // The transfer is closed on every path that reaches the read loop, including
