@@ -2164,8 +2164,8 @@ class Program
             var nativeHandle = GetCameraNativeHandle(cam);
             if (nativeHandle != IntPtr.Zero)
             {
-                uint camera = EDSDK.SaveTo_Camera;
-                uint saveToErr = EDSDK.EdsSetPropertyData(nativeHandle, EDSDK.PropID_SaveTo, 0, 4, ref camera);
+                uint saveTo = EDSDK.SaveTo_Camera;
+                uint saveToErr = EDSDK.EdsSetPropertyData(nativeHandle, EDSDK.PropID_SaveTo, 0, 4, ref saveTo);
                 _fastShutterHandle = IntPtr.Zero;
                 Log($"[config] SaveTo=Camera err=0x{saveToErr:X8}");
 
